@@ -3006,8 +3006,8 @@ internal partial class Module1
         ATL.CStringData* data;
 
         // The header sits 16 bytes before the character pointer: length at +4, allocated size at
-        // +8, reference count at +12.
-        data = (ATL.CStringData*)((nint)(*(int*)text) - 16);
+        // +8, reference count at +12. The pointer is read at its full width.
+        data = (ATL.CStringData*)(*(nint*)text - 16);
         int dataLength = *(int*)((nint)data + 4);
 
         if (dataLength > nLength)

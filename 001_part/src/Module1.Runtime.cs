@@ -1,0 +1,175 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+// The C++ runtime's start-up and exit-list helpers and the string helpers behind SetMachError.
+internal partial class Module1
+{
+    internal static uint __native_dllmain_reason = uint.MaxValue;
+    internal static uint __native_vcclrit_reason = uint.MaxValue;
+    internal static __enative_startup_state __native_startup_state;
+
+    // cj: the default domain is initialised; cl: this domain is initialised; cp: the C runtime was
+    // started and _cexit is owed; cm: the number of loaded domains.
+    internal static bool cj;
+    internal static bool cl;
+    internal static bool cp;
+    internal static int cm;
+
+    // The process exit list: cx and cy are its encoded begin and end, cw its capacity.
+    internal static uint cw;
+    internal unsafe static delegate*<void>* cx;
+    internal unsafe static delegate*<void>* cy;
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool gq()
+    {
+        return AppDomain.CurrentDomain.IsDefaultAppDomain();
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool gr()
+    {
+        return !AppDomain.CurrentDomain.IsDefaultAppDomain();
+    }
+
+    internal static void gt()
+    {
+        cj = true;
+    }
+
+    internal unsafe static void hh(LanguageSupport* support)
+    {
+        cl = true;
+        initialized = 1;
+    }
+
+    internal unsafe static void hk()
+    {
+        UninitializeDefaultDomain(null);
+    }
+
+    internal unsafe static void hw(object value)
+    {
+        lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+    }
+
+    internal unsafe static object hx()
+    {
+        return lockHandle == null ? null : GCHandle.FromIntPtr(new IntPtr(lockHandle)).Target;
+    }
+
+    internal unsafe static void hy()
+    {
+        GCHandle.FromIntPtr(new IntPtr(lockHandle)).Free();
+        lockHandle = null;
+    }
+
+    /// <summary>
+    /// The exit routine RegisterAtExitCallback registers; this module has no native statics to
+    /// destroy.
+    /// </summary>
+    internal static void iq()
+    {
+    }
+
+    internal unsafe static int _atexit_m(delegate*<void> function)
+    {
+        if (cx == null)
+        {
+            return -1;
+        }
+
+        delegate*<void>* begin = (delegate*<void>*)_decode_pointer(cx);
+        delegate*<void>* end = (delegate*<void>*)_decode_pointer(cy);
+        if (end - begin >= cw)
+        {
+            return -1;
+        }
+
+        *end = function;
+        cy = (delegate*<void>*)_encode_pointer(end + 1);
+        return 0;
+    }
+
+    internal unsafe static void _app_exit_callback()
+    {
+        RunExitList(__onexitbegin_app_domain, __onexitend_app_domain);
+        __onexitbegin_app_domain = null;
+        __onexitend_app_domain = null;
+    }
+
+    internal unsafe static void _exit_callback()
+    {
+        RunExitList(cx, cy);
+        cx = null;
+        cy = null;
+    }
+
+    /// <summary>Calls an encoded exit list's routines, last registered first, and frees it.</summary>
+    internal unsafe static void RunExitList(delegate*<void>* encodedBegin, delegate*<void>* encodedEnd)
+    {
+        if (encodedBegin == null)
+        {
+            return;
+        }
+
+        delegate*<void>* begin = (delegate*<void>*)_decode_pointer(encodedBegin);
+        for (delegate*<void>* entry = (delegate*<void>*)_decode_pointer(encodedEnd) - 1; entry >= begin; entry--)
+        {
+            (*entry)();
+        }
+
+        Marshal.FreeHGlobal((IntPtr)begin);
+    }
+
+    /// <summary>
+    /// Sets the string to length characters of text: the buffer is made ready for them, then they
+    /// are copied with a terminating zero.
+    /// </summary>
+    internal unsafe static void iw(ATL.ay* text, sbyte* source, sbyte* length)
+    {
+        int count = (int)(nint)length;
+
+        PrepareStringBuffer(text, count);
+        Buffer.MemoryCopy(source, text->m_pszData, count, count);
+        text->m_pszData[count] = 0;
+        StringData(text)->nDataLength = count;
+    }
+
+    /// <summary>
+    /// Gives a string whose buffer is shared its own copy, with room for nLength characters, and
+    /// lets go of the shared one.
+    /// </summary>
+    internal unsafe static void jb(ATL.ay* text, int nLength)
+    {
+        ATL.CStringData* shared = StringData(text);
+        ATL.CStringData* own = (ATL.CStringData*)Marshal.AllocHGlobal(sizeof(ATL.CStringData) + nLength + 1);
+
+        *own = *shared;
+        own->nAllocLength = nLength;
+        own->nRefs = 1;
+        Buffer.MemoryCopy(text->m_pszData, own + 1, nLength + 1, shared->nDataLength + 1);
+        Interlocked.Decrement(ref shared->nRefs);
+        text->m_pszData = (sbyte*)(own + 1);
+    }
+
+    /// <summary>Grows a string's own buffer to hold nLength characters.</summary>
+    internal unsafe static void jc(ATL.ay* text, int nLength)
+    {
+        ATL.CStringData* data = (ATL.CStringData*)Marshal.ReAllocHGlobal((IntPtr)StringData(text), (IntPtr)(sizeof(ATL.CStringData) + nLength + 1));
+
+        data->nAllocLength = nLength;
+        text->m_pszData = (sbyte*)(data + 1);
+    }
+
+    internal static void im(int hr)
+    {
+        Marshal.ThrowExceptionForHR(hr);
+    }
+
+    internal unsafe static ATL.CStringData* StringData(ATL.ay* text)
+    {
+        return (ATL.CStringData*)text->m_pszData - 1;
+    }
+}
