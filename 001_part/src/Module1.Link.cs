@@ -53,9 +53,13 @@ internal partial class Module1
         ETHSend(command, null, 0);
     }
 
+    /// <summary>
+    /// Sends one packet. The key stream is shared, so a packet is encoded under write_mutex.
+    /// </summary>
     internal unsafe static void ETHSend(byte command, byte* payload, int length)
     {
         byte* packet = stackalloc byte[length + 8];
+        WaitForSingleObject(write_mutex, uint.MaxValue);
         ushort id = ++SendID;
 
         packet[0] = 35;
@@ -84,6 +88,7 @@ internal partial class Module1
 
         sockaddr target = ETHTarget;
         sendto(ETHSocket, (sbyte*)packet, length + 8, 0, &target, sizeof(sockaddr));
+        ReleaseMutex(write_mutex);
     }
 
     /// <summary>

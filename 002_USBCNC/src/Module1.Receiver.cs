@@ -123,6 +123,9 @@ internal partial class Module1
 		}
 		catch (Exception ex) when (ex is TimeoutException || ex is IOException || ex is InvalidOperationException)
 		{
+			// A receiver that stopped answering is closed, so nothing is written to it until
+			// piUpdate opens it again.
+			UCR201Close();
 			return true;
 		}
 		fixed (byte* received = answer)
