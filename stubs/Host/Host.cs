@@ -274,7 +274,18 @@ public class HostWindow : Form
         string[] word = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (word.Length == 0)
             return;
-        object[] numbers = word.Skip(1).Select(w => (object)double.Parse(w, CultureInfo.InvariantCulture)).ToArray();
+        try
+        {
+            Execute(word, word.Skip(1).Select(w => (object)double.Parse(w, CultureInfo.InvariantCulture)).ToArray());
+        }
+        catch (Exception error) when (error is FormatException || error is IndexOutOfRangeException || error is TargetParameterCountException)
+        {
+            Console.WriteLine("wrong numbers: " + line);
+        }
+    }
+
+    void Execute(string[] word, object[] numbers)
+    {
         switch (word[0].ToLowerInvariant())
         {
             case "jogon": CallAll("piJogOn", numbers); break;
@@ -293,7 +304,7 @@ public class HostWindow : Form
             case "dro": HostMemory.SetDRO((int)(double)numbers[0], (double)numbers[1]); break;
             case "status": Console.WriteLine(HostMemory.Status()); break;
             case "quit": Close(); break;
-            default: Console.WriteLine("unknown command: " + line); break;
+            default: Console.WriteLine("unknown command: " + word[0]); break;
         }
     }
 

@@ -23,11 +23,11 @@ namespace USBCNC
         public XYZDemoDialog()
         {
             Text = "Ethernet motion controller";
-            ClientSize = new Size(340, 290);
+            ClientSize = new Size(340, 320);
             string[] labels = { "Encoder A pin", "Encoder B pin", "Encoder A port", "Encoder B port", "Encoder PPR", "Index prescaler", "Analog in 1 DRO", "Analog in 2 DRO", "Analog out 1 DRO" };
             for (int row = 0; row < labels.Length; row++)
             {
-                Controls.Add(new Label { Text = labels[row], Location = new Point(12, 15 + 30 * row + (row > 3 ? 30 : 0)), AutoSize = true });
+                Controls.Add(new Label { Text = labels[row], Location = new Point(12, Row(row) + 3), AutoSize = true });
             }
             Controls.AddRange(new Control[] { comboBox2, comboBox3, comboBox4, comboBox5, checkBox5, textBox2, textBox1, textBox4, textBox3, textBox6 });
             comboBox2.SelectedIndexChanged += (sender, e) => Module1.EncPortPin();
