@@ -143,9 +143,10 @@ internal partial class Module1
         }
 
         byte* payload = stackalloc byte[160];
-        if (UserDROAnOut1 != 0 && (int)GetDRO(UserDROAnOut1) != AnalogOut)
+        int analogOut = UserDROAnOut1 != 0 ? (int)GetDRO(UserDROAnOut1) : AnalogOut;
+        if (analogOut != AnalogOut)
         {
-            AnalogOut = (int)GetDRO(UserDROAnOut1);
+            AnalogOut = analogOut;
             PutInt(payload, AnalogOut);
             ETHSend(AnalogCommand, payload, 4);
         }

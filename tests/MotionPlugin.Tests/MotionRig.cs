@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 
 /// <summary>
 /// The motion plug-in started by the host stand-in's code: first with no controller at its
