@@ -1693,7 +1693,7 @@ internal partial class Module1
 
     /// <summary>
     /// True when an enabled axis has its step pin on port 1 in the range 1 to 17, or on port 3 at a
-    /// pin below 10 or pin 14, 16 or 17. Axis entries are 96 bytes apart.
+    /// pin from 1 to 9 or pin 14, 16 or 17. Axis entries are 96 bytes apart.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool StepCheck(sbyte Ax)
@@ -1719,12 +1719,11 @@ internal partial class Module1
 
         sbyte portPin = *(sbyte*)((nint)axisEntry + 163928);
 
-        return portPin < 10 || portPin == 14 || portPin == 16 || portPin == 17;
+        return (portPin > 0 && portPin < 10) || portPin == 14 || portPin == 16 || portPin == 17;
     }
 
     /// <summary>
-    /// Same rule as StepCheck for the direction pin, except that on port 3 the pin must also be
-    /// above 0.
+    /// Same rule as StepCheck for the direction pin.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool DirCheck(sbyte Ax)

@@ -57,8 +57,12 @@ public bool Save()
     bool result = true;
     try
     {
-        // ASCII encoding turns any character outside it into '?' when the file is written.
-        XmlTextWriter profileWriter = new XmlTextWriter(profileFileSpec, Encoding.ASCII);
+        // UTF-8 keeps every character; the declaration is made to name it so the file loads back
+        // the same.
+        XmlDeclaration declaration = profileDocument.FirstChild as XmlDeclaration;
+        if (declaration != null)
+            declaration.Encoding = "utf-8";
+        XmlTextWriter profileWriter = new XmlTextWriter(profileFileSpec, new UTF8Encoding(false));
         profileWriter.Formatting = Formatting.Indented;
         profileDocument.WriteContentTo(profileWriter);
         profileWriter.Close();
