@@ -67,7 +67,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public static extern void __security_init_cookie();
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public extern static void Sleep(
@@ -187,7 +187,7 @@ internal partial class Module1
         std.p* param0,
         sbyte* param1);
 
-    [DllImport("[Shell32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("shell32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static HINSTANCE__* ShellExecuteA(
@@ -198,7 +198,7 @@ internal partial class Module1
         sbyte* param4,
         int param5);
 
-    [DllImport("[Advapi32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("advapi32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int RegCloseKey(
@@ -211,7 +211,7 @@ internal partial class Module1
         sbyte* param0,
         sbyte* param1);
 
-    [DllImport("[URLMon]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("urlmon.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int URLDownloadToFileA(
@@ -245,7 +245,7 @@ internal partial class Module1
         std.p* param1,
         sbyte* param2);
 
-    [DllImport("[Advapi32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("advapi32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int RegQueryValueExA(
@@ -256,7 +256,7 @@ internal partial class Module1
         byte* param4,
         uint* param5);
 
-    [DllImport("[Advapi32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("advapi32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int RegOpenKeyExA(
@@ -282,7 +282,7 @@ internal partial class Module1
     public unsafe extern static void* malloc(
         uint param0);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int WideCharToMultiByte(
@@ -342,7 +342,7 @@ internal partial class Module1
         uint param2,
         uint param3);
 
-    [DllImport("[User32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int KillTimer(
@@ -364,24 +364,24 @@ internal partial class Module1
         sbyte* param2,
         sbyte* param3);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int QueryPerformanceFrequency(
         _LARGE_INTEGER* param0);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int QueryPerformanceCounter(
         _LARGE_INTEGER* param0);
 
-    [DllImport("[Ws2_32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("ws2_32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public extern static int WSACleanup();
 
-    [DllImport("[Ws2_32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("ws2_32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static uint WSASocketA(
@@ -392,14 +392,14 @@ internal partial class Module1
         uint param4,
         uint param5);
 
-    [DllImport("[Ws2_32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("ws2_32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int WSAStartup(
         ushort param0,
         WSAData* param1);
 
-    [DllImport("[Ws2_32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("ws2_32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int select(
@@ -409,7 +409,7 @@ internal partial class Module1
         fd_set* param3,
         timeval* param4);
 
-    [DllImport("[Ws2_32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("ws2_32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int bind(
@@ -417,13 +417,13 @@ internal partial class Module1
         sockaddr* param1,
         int param2);
 
-    [DllImport("[Ws2_32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("ws2_32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public extern static uint htonl(
         uint param0);
 
-    [DllImport("[Ws2_32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("ws2_32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int setsockopt(
@@ -433,13 +433,13 @@ internal partial class Module1
         sbyte* param3,
         int param4);
 
-    [DllImport("[Ws2_32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("ws2_32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public extern static ushort htons(
         ushort param0);
 
-    [DllImport("[Ws2_32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("ws2_32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public extern static uint socket(
@@ -447,7 +447,7 @@ internal partial class Module1
         int param1,
         int param2);
 
-    [DllImport("[Ws2_32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("ws2_32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int recvfrom(
@@ -458,13 +458,13 @@ internal partial class Module1
         sockaddr* param4,
         int* param5);
 
-    [DllImport("[Ws2_32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("ws2_32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public extern static int closesocket(
         uint param0);
 
-    [DllImport("[Ws2_32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("ws2_32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int sendto(
@@ -480,44 +480,44 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public extern static int rand();
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public extern static uint GetTickCount();
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int ReleaseMutex(
         void* param0);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int SetProcessPriorityBoost(
         void* param0,
         int param1);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int SetThreadPriority(
         void* param0,
         int param1);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static void* GetCurrentProcess();
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int SetPriorityClass(
         void* param0,
         uint param1);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static void* CreateMutexA(
@@ -525,7 +525,7 @@ internal partial class Module1
         int param1,
         sbyte* param2);
 
-    [DllImport("[User32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int InsertMenuA(
@@ -535,7 +535,7 @@ internal partial class Module1
         uint param3,
         sbyte* param4);
 
-    [DllImport("[User32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int GetMenuItemInfoA(
@@ -544,44 +544,44 @@ internal partial class Module1
         int param2,
         tagMENUITEMINFOA* param3);
 
-    [DllImport("[User32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int GetMenuItemCount(
         HMENU__* param0);
 
-    [DllImport("[User32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static HMENU__* GetMenu(
         HWND__* param0);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static HINSTANCE__* GetModuleHandleA(
         sbyte* param0);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static uint WaitForSingleObject(
         void* param0,
         uint param1);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int InterlockedDecrement(
         int* param0);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static int InterlockedIncrement(
         int* param0);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static HRSRC__* FindResourceA(
@@ -589,27 +589,27 @@ internal partial class Module1
         sbyte* param1,
         sbyte* param2);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static uint SizeofResource(
         HINSTANCE__* param0,
         HRSRC__* param1);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static void* LockResource(
         void* param0);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static void* LoadResource(
         HINSTANCE__* param0,
         HRSRC__* param1);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static void DeleteCriticalSection(
@@ -624,7 +624,7 @@ internal partial class Module1
         void* param2,
         uint param3);
 
-    [DllImport("[Kernel32]", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe extern static void _CxxThrowException(
