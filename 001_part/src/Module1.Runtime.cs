@@ -9,57 +9,56 @@ internal partial class Module1
     internal static uint __native_vcclrit_reason = uint.MaxValue;
     internal static __enative_startup_state __native_startup_state;
 
-    // cj: the default domain is initialised; cl: this domain is initialised; cp: the C runtime was
-    // started and _cexit is owed; cm: the number of loaded domains.
-    internal static bool cj;
-    internal static bool cl;
-    internal static bool cp;
-    internal static int cm;
+    // nativeRuntimeStarted: the C runtime was started and _cexit is owed.
+    internal static bool defaultDomainInitialized;
+    internal static bool domainInitialized;
+    internal static bool nativeRuntimeStarted;
+    internal static int appDomainCount;
 
-    // The process exit list: cx and cy are its encoded begin and end, cw its capacity.
-    internal static uint cw;
-    internal unsafe static delegate*<void>* cx;
-    internal unsafe static delegate*<void>* cy;
+    // The process exit list: its capacity, and its begin and end, both encoded.
+    internal static uint __exit_list_size;
+    internal unsafe static delegate*<void>* __onexitbegin_m;
+    internal unsafe static delegate*<void>* __onexitend_m;
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool gq()
+    internal static bool IsDefaultDomain()
     {
         return AppDomain.CurrentDomain.IsDefaultAppDomain();
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool gr()
+    internal static bool IsNotDefaultDomain()
     {
         return !AppDomain.CurrentDomain.IsDefaultAppDomain();
     }
 
-    internal static void gt()
+    internal static void MarkDefaultDomainInitialized()
     {
-        cj = true;
+        defaultDomainInitialized = true;
     }
 
-    internal unsafe static void hh(LanguageSupport* support)
+    internal unsafe static void MarkDomainInitialized(LanguageSupport* support)
     {
-        cl = true;
+        domainInitialized = true;
         initialized = 1;
     }
 
-    internal unsafe static void hk()
+    internal unsafe static void CallUninitializeDefaultDomain()
     {
         UninitializeDefaultDomain(null);
     }
 
-    internal unsafe static void hw(object value)
+    internal unsafe static void SetLockObject(object value)
     {
         lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
 
-    internal unsafe static object hx()
+    internal unsafe static object GetLockObject()
     {
         return lockHandle == null ? null : GCHandle.FromIntPtr(new IntPtr(lockHandle)).Target;
     }
 
-    internal unsafe static void hy()
+    internal unsafe static void FreeLockHandle()
     {
         GCHandle.FromIntPtr(new IntPtr(lockHandle)).Free();
         lockHandle = null;
@@ -69,26 +68,26 @@ internal partial class Module1
     /// The exit routine RegisterAtExitCallback registers; this module has no native statics to
     /// destroy.
     /// </summary>
-    internal static void iq()
+    internal static void AtExitCallback()
     {
     }
 
     internal unsafe static int _atexit_m(delegate*<void> function)
     {
-        if (cx == null)
+        if (__onexitbegin_m == null)
         {
             return -1;
         }
 
-        delegate*<void>* begin = (delegate*<void>*)_decode_pointer(cx);
-        delegate*<void>* end = (delegate*<void>*)_decode_pointer(cy);
-        if (end - begin >= cw)
+        delegate*<void>* begin = (delegate*<void>*)_decode_pointer(__onexitbegin_m);
+        delegate*<void>* end = (delegate*<void>*)_decode_pointer(__onexitend_m);
+        if (end - begin >= __exit_list_size)
         {
             return -1;
         }
 
         *end = function;
-        cy = (delegate*<void>*)_encode_pointer(end + 1);
+        __onexitend_m = (delegate*<void>*)_encode_pointer(end + 1);
         return 0;
     }
 
@@ -101,9 +100,9 @@ internal partial class Module1
 
     internal unsafe static void _exit_callback()
     {
-        RunExitList(cx, cy);
-        cx = null;
-        cy = null;
+        RunExitList(__onexitbegin_m, __onexitend_m);
+        __onexitbegin_m = null;
+        __onexitend_m = null;
     }
 
     /// <summary>Calls an encoded exit list's routines, last registered first, and frees it.</summary>
@@ -127,7 +126,7 @@ internal partial class Module1
     /// Sets the string to length characters of text: the buffer is made ready for them, then they
     /// are copied with a terminating zero.
     /// </summary>
-    internal unsafe static void iw(ATL.ay* text, sbyte* source, sbyte* length)
+    internal unsafe static void SetString(ATL.CString* text, sbyte* source, sbyte* length)
     {
         int count = (int)(nint)length;
 
@@ -141,7 +140,7 @@ internal partial class Module1
     /// Gives a string whose buffer is shared its own copy, with room for nLength characters, and
     /// lets go of the shared one.
     /// </summary>
-    internal unsafe static void jb(ATL.ay* text, int nLength)
+    internal unsafe static void UnshareStringBuffer(ATL.CString* text, int nLength)
     {
         ATL.CStringData* shared = StringData(text);
         ATL.CStringData* own = (ATL.CStringData*)Marshal.AllocHGlobal(sizeof(ATL.CStringData) + nLength + 1);
@@ -155,7 +154,7 @@ internal partial class Module1
     }
 
     /// <summary>Grows a string's own buffer to hold nLength characters.</summary>
-    internal unsafe static void jc(ATL.ay* text, int nLength)
+    internal unsafe static void GrowStringBuffer(ATL.CString* text, int nLength)
     {
         ATL.CStringData* data = (ATL.CStringData*)Marshal.ReAllocHGlobal((IntPtr)StringData(text), (IntPtr)(sizeof(ATL.CStringData) + nLength + 1));
 
@@ -163,12 +162,12 @@ internal partial class Module1
         text->m_pszData = (sbyte*)(data + 1);
     }
 
-    internal static void im(int hr)
+    internal static void ThrowHResult(int hr)
     {
         Marshal.ThrowExceptionForHR(hr);
     }
 
-    internal unsafe static ATL.CStringData* StringData(ATL.ay* text)
+    internal unsafe static ATL.CStringData* StringData(ATL.CString* text)
     {
         return (ATL.CStringData*)text->m_pszData - 1;
     }

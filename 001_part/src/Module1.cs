@@ -76,14 +76,14 @@ internal partial class Module1
     [DllImport("[C]", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public extern static void je(
+    public extern static void ThrowModuleLoadException(
         string param0,
         Exception param1);
 
     [DllImport("[C]", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public extern static void je(
+    public extern static void ThrowModuleLoadException(
         string param0);
 
     [DllImport("[C]", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -94,14 +94,14 @@ internal partial class Module1
     [DllImport("[C]", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public extern static void jg(
+    public extern static void ThrowNestedModuleLoadException(
         Exception param0,
         Exception param1);
 
     [DllImport("[C]", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public extern static void jh(
+    public extern static void RegisterModuleUninitializer(
         EventHandler param0);
 
     [DllImport("[C]", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -676,7 +676,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsModuleInitialization()
     {
-        return (gq() && !cj) || (gr() && !cl && __native_startup_state == __enative_startup_state.__uninitialized);
+        return (IsDefaultDomain() && !defaultDomainInitialized) || (IsNotDefaultDomain() && !domainInitialized && __native_startup_state == __enative_startup_state.__uninitialized);
     }
 
     internal static void ResetInitialized()
@@ -717,7 +717,7 @@ internal partial class Module1
     internal unsafe static void InitializeDefaultAppDomain(LanguageSupport* support)
     {
         SetLoadErrorMessage((Pair*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        gt();
+        MarkDefaultDomainInitialized();
         return;
     }
 
@@ -726,7 +726,7 @@ internal partial class Module1
     {
         SetLoadErrorMessage((Pair*)support, "The C++ module failed to load during registration for the unload events.\n");
 
-        jh(new EventHandler(DomainUnload));
+        RegisterModuleUninitializer(new EventHandler(DomainUnload));
 
         return;
     }
@@ -738,29 +738,29 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// _cexit runs only if cp was set, and the startup state is reset so a later load can
-    /// initialise again.
+    /// _cexit runs only if nativeRuntimeStarted was set, and the startup state is reset so a later
+    /// load can initialise again.
     /// </summary>
     internal unsafe static int UninitializeDefaultDomain(void* cookie)
     {
         _exit_callback();
 
-        cj = false;
-        if (cp)
+        defaultDomainInitialized = false;
+        if (nativeRuntimeStarted)
         {
             _cexit();
             __native_startup_state = __enative_startup_state.__uninitialized;
-            cp = false;
+            nativeRuntimeStarted = false;
         }
 
-        cl = false;
+        domainInitialized = false;
 
         return 0;
     }
 
     /// <summary>
-    /// The exchange on uninitialized makes the body run at most once per domain. cm counts loaded
-    /// domains, and only the last one out runs hk.
+    /// The exchange on uninitialized makes the body run at most once per domain. appDomainCount
+    /// counts loaded domains, and only the last one out runs CallUninitializeDefaultDomain.
     /// </summary>
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [PrePrepareMethod()]
@@ -770,12 +770,12 @@ internal partial class Module1
         {
             if (Interlocked.Exchange(ref uninitialized, 1) == 0)
             {
-                bool fLastAttempt = Interlocked.Decrement(ref cm) == 0;
+                bool lastDomain = Interlocked.Decrement(ref appDomainCount) == 0;
 
                 _app_exit_callback();
-                if (fLastAttempt)
+                if (lastDomain)
                 {
-                    hk();
+                    CallUninitializeDefaultDomain();
                 }
             }
         }
@@ -787,17 +787,17 @@ internal partial class Module1
     {
         try
         {
-            bool lastDomain = Interlocked.Decrement(ref cm) == 0;
+            bool lastDomain = Interlocked.Decrement(ref appDomainCount) == 0;
 
             CallAppExitCallback();
             if (lastDomain)
             {
-                hk();
+                CallUninitializeDefaultDomain();
             }
         }
         catch (Exception exception)
         {
-            jg(innerException, exception);
+            ThrowNestedModuleLoadException(innerException, exception);
         }
     }
 
@@ -816,12 +816,12 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref cm);
+                Interlocked.Increment(ref appDomainCount);
 
                 counted = true;
             }
 
-            hh(support);
+            MarkDomainInitialized(support);
         }
         catch (Exception exception)
         {
@@ -830,7 +830,7 @@ internal partial class Module1
                 CleanupModule(support, exception);
             }
 
-            je(GetLoadErrorMessage((Pair*)support), exception);
+            ThrowModuleLoadException(GetLoadErrorMessage((Pair*)support), exception);
         }
     }
 
@@ -911,7 +911,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsLockCreated()
     {
-        return hx() != null;
+        return GetLockObject() != null;
     }
 
     /// <summary>
@@ -926,7 +926,7 @@ internal partial class Module1
             object value = new object();
 
             lockHandle = null;
-            hw(value);
+            SetLockObject(value);
             lockCount = 0;
         }
 
@@ -943,7 +943,7 @@ internal partial class Module1
 
         if (IsLockCreated())
         {
-            Monitor.Enter(hx());
+            Monitor.Enter(GetLockObject());
             result = true;
         }
 
@@ -958,7 +958,7 @@ internal partial class Module1
 
         if (IsLockCreated())
         {
-            Monitor.Exit(hx());
+            Monitor.Exit(GetLockObject());
             result = true;
         }
 
@@ -980,7 +980,7 @@ internal partial class Module1
 
         if (lockCount == 0)
         {
-            hy();
+            FreeLockHandle();
         }
 
         return;
@@ -1000,9 +1000,9 @@ internal partial class Module1
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
 
-            cx = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
-            cy = cx;
-            cw = 32u;
+            __onexitbegin_m = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32u;
 
             result = 1;
         }
@@ -1064,7 +1064,7 @@ internal partial class Module1
 
     internal unsafe static void RegisterAtExitCallback()
     {
-        _atexit_m((delegate*<void>)(&iq));
+        _atexit_m((delegate*<void>)(&AtExitCallback));
 
         return;
     }
@@ -1506,7 +1506,7 @@ internal partial class Module1
                 length = (sbyte*)((nint)end - (nint)msg);
             }
 
-            iw((ATL.ay*)errorText, msg, length);
+            SetString((ATL.CString*)errorText, msg, length);
         }
 
         return;
@@ -2990,15 +2990,15 @@ internal partial class Module1
     /// </summary>
     internal static void ThrowOutOfMemory()
     {
-        im(-2147024882);
+        ThrowHResult(-2147024882);
     }
 
     /// <summary>
     /// Makes sure the string buffer can hold nLength characters without ever shrinking below the
     /// current length. A buffer shared by more than one reference (count at +12 above 1) goes
-    /// through jb. Otherwise it is regrown only when too small.
+    /// through UnshareStringBuffer. Otherwise it is regrown only when too small.
     /// </summary>
-    internal unsafe static void PrepareStringBuffer(ATL.ay* text, int nLength)
+    internal unsafe static void PrepareStringBuffer(ATL.CString* text, int nLength)
     {
         int allocLength;
 
@@ -3016,7 +3016,7 @@ internal partial class Module1
 
         if (*(int*)((nint)data + 12) > 1)
         {
-            jb(text, nLength);
+            UnshareStringBuffer(text, nLength);
         }
         else
         {
@@ -3043,7 +3043,7 @@ internal partial class Module1
                     newLength = nLength;
                 }
 
-                jc(text, newLength);
+                GrowStringBuffer(text, newLength);
             }
         }
 

@@ -72,7 +72,7 @@ internal static class std
 internal static class ATL
 {
     /// <summary>A string: a pointer to its characters, with a CStringData header 16 bytes before them.</summary>
-    internal unsafe struct ay { public sbyte* m_pszData; }
+    internal unsafe struct CString { public sbyte* m_pszData; }
 
     internal struct CStringData
     {

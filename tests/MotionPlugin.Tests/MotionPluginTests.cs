@@ -109,7 +109,7 @@ public unsafe class MotionPluginTests : IClassFixture<MotionRig>
     {
         var block = (ATL.CStringData*)Marshal.AllocHGlobal(16 + 2001);
         *block = new ATL.CStringData { nDataLength = 3, nAllocLength = 600, nRefs = 1 };
-        var text = new ATL.ay { m_pszData = (sbyte*)(block + 1) };
+        var text = new ATL.CString { m_pszData = (sbyte*)(block + 1) };
         Module1.PrepareStringBuffer(&text, 700);
         Assert.Equal(1200, Module1.StringData(&text)->nAllocLength);
         Module1.StringData(&text)->nAllocLength = 2000;
