@@ -32,7 +32,7 @@ internal partial class Module1
     internal static bool Indulas;
     internal static bool HomeRun;
     internal static bool injog;
-    internal static bool fn;
+    internal static bool ETHbusy;
     internal static uint HomeAxis;
     internal static double HomeSpeed;
     internal static int DwellTime;

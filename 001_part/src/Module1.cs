@@ -1297,11 +1297,11 @@ internal partial class Module1
 
         // CoordLoad runs after the positions are updated, so it reads the new values.
         CoordLoad();
-        if (!fn)
+        if (!ETHbusy)
         {
-            fn = true;
+            ETHbusy = true;
             ETHSzLimitLoad();
-            fn = false;
+            ETHbusy = false;
         }
 
         ReleaseMutex(write_mutex);
@@ -1349,13 +1349,13 @@ internal partial class Module1
             // Homing speed is the axis value at +801584 scaled by a percentage at +586952. For
             // example, 1000 at 50 gives 500.
             HomeSpeed = *(int*)((axis << 2) + (nint)MainPlanner + 801584) * *(double*)((axis << 3) + (nint)MainPlanner + 586952) / 100;
-            // fn guards against nested network calls. A call made while another one holds fn is
-            // skipped, not queued.
-            if (!fn)
+            // ETHbusy guards against nested network calls. A call made while another one holds
+            // ETHbusy is skipped, not queued.
+            if (!ETHbusy)
             {
-                fn = true;
+                ETHbusy = true;
                 ETHHomeOn();
-                fn = false;
+                ETHbusy = false;
             }
 
             *(sbyte*)((nint)MainPlanner + 2384336) = 0;
@@ -1592,13 +1592,13 @@ internal partial class Module1
         Bp16 = bPos;
         Cp16 = cPos;
 
-        if (!fn)
+        if (!ETHbusy)
         {
-            fn = true;
+            ETHbusy = true;
 
             ETHCoord();
 
-            fn = false;
+            ETHbusy = false;
         }
 
         return;

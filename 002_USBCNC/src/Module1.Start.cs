@@ -20,8 +20,8 @@ internal partial class Module1
 	internal static int F5Macro;
 	internal static bool Waot;
 	internal static int MPGmode;
-	internal static bool ee;
-	internal static bool ed;
+	internal static bool UpdateBusy;
+	internal static bool DeviceChanged;
 	internal static int USBState;
 	internal static int OpenCounter;
 	internal static bool Elindult;

@@ -251,14 +251,14 @@ internal partial class Module1
 
 	internal static void piUpdate()
 	{
-		if (!ee)
+		if (!UpdateBusy)
 		{
-			// ee is a reentrancy guard; a call that arrives while an update is still running
-			// returns at once. The flag is reset only at the end of this block.
-			ee = true;
-			if (ed)
+			// UpdateBusy is a reentrancy guard; a call that arrives while an update is still
+			// running returns at once. The flag is reset only at the end of this block.
+			UpdateBusy = true;
+			if (DeviceChanged)
 			{
-				ed = false;
+				DeviceChanged = false;
 				USBState = 0;
 				OpenCounter = 0;
 			}
@@ -319,7 +319,7 @@ internal partial class Module1
 				}
 				break;
 			}
-			ee = false;
+			UpdateBusy = false;
 		}
 	}
 

@@ -165,10 +165,10 @@ public class RemotePluginTests : IDisposable
     [Fact]
     public void UpdateHonoursItsGuardAndTheDeviceChangeFlag()
     {
-        Module1.ee = true;
+        Module1.UpdateBusy = true;
         Module1.piUpdate();
         Assert.Equal(0, Module1.OpenCounter);
-        Module1.ee = false;
+        Module1.UpdateBusy = false;
         for (int tick = 0; tick < 11; tick++)
             Module1.piUpdate();
         Assert.Equal(11, Module1.OpenCounter);
@@ -176,10 +176,10 @@ public class RemotePluginTests : IDisposable
         Module1.piUpdate();
         Assert.Equal(0, Module1.OpenCounter);
         Module1.USBState = 1;
-        Module1.ed = true;
+        Module1.DeviceChanged = true;
         Module1.piUpdate();
         Assert.Equal(0, Module1.USBState);
-        Assert.False(Module1.ed);
+        Assert.False(Module1.DeviceChanged);
         Assert.Equal(1, Module1.OpenCounter);
     }
 

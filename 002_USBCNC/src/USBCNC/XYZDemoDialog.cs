@@ -80,7 +80,7 @@ namespace USBCNC
 		{
 			if (m.Msg == WM_DEVICECHANGE)
 			{
-				Module1.ed = true;
+				Module1.DeviceChanged = true;
 			}
 			base.WndProc(ref m);
 		}
