@@ -152,7 +152,7 @@ internal partial class Module1
         byte[] bytes = address.GetAddressBytes();
         Marshal.Copy(bytes, 0, (IntPtr)(target.sa_data + 2), 4);
         ETHTarget = target;
-        ETHout(20);
+        ETHout(StatusCommand);
         byte* packet = stackalloc byte[PacketSize];
         int length = ETHReceive(packet, 500);
         if (length != StatusLength)

@@ -1,5 +1,4 @@
 using System;
-using System.Web;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Printing;
@@ -669,7 +668,7 @@ internal partial class Module1
 
     internal unsafe static int KeepAliveCallback(void* cookie)
     {
-        GC.KeepAlive((object)int.MaxValue);
+        GC.KeepAlive(int.MaxValue);
         return 0;
     }
 
@@ -854,7 +853,7 @@ internal partial class Module1
     [DebuggerStepThrough()]
     internal unsafe static Pair* AllocateMessageHandle(Pair* pair)
     {
-        IntPtr intPtr = (nint)GCHandle.Alloc((object)null);
+        IntPtr intPtr = (nint)GCHandle.Alloc(null);
 
         *(int*)pair = (int)intPtr.ToPointer();
 
@@ -867,8 +866,8 @@ internal partial class Module1
         IntPtr intPtr;
 
         intPtr = new IntPtr(*(int*)pair);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        gCHandle.Free();
+        GCHandle handle = (GCHandle)intPtr;
+        handle.Free();
         *(int*)pair = 0;
 
         return;
@@ -880,8 +879,8 @@ internal partial class Module1
         IntPtr intPtr;
 
         intPtr = new IntPtr(*(int*)pair);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        gCHandle.Target = (object)message;
+        GCHandle handle = (GCHandle)intPtr;
+        handle.Target = message;
 
         return pair;
     }
@@ -891,8 +890,8 @@ internal partial class Module1
         IntPtr intPtr;
 
         intPtr = new IntPtr(*(int*)pair);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (string)gCHandle.Target;
+        GCHandle handle = (GCHandle)intPtr;
+        return (string)handle.Target;
     }
 
     [DebuggerStepThrough()]
@@ -901,7 +900,7 @@ internal partial class Module1
         if (lockHandle != null)
         {
             IntPtr intPtr = new IntPtr(lockHandle);
-            return (ValueType)GCHandle.FromIntPtr(intPtr);
+            return GCHandle.FromIntPtr(intPtr);
         }
 
         return null;
@@ -993,10 +992,9 @@ internal partial class Module1
     [DebuggerStepThrough()]
     internal unsafe static int _initatexit_m()
     {
-        bool pass = true;
         int result = 0;
 
-        if (CreateLockAndCheck() == pass)
+        if (CreateLockAndCheck())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
 
@@ -1013,10 +1011,9 @@ internal partial class Module1
     [DebuggerStepThrough()]
     internal unsafe static int _initatexit_app_domain()
     {
-        bool pass = true;
         int result = 1;
 
-        if (CreateLockAndCheck() == pass)
+        if (CreateLockAndCheck())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(128);
 
@@ -1083,7 +1080,7 @@ internal partial class Module1
             // planner flag at +2384624 is set.
             if (!Indulas && !Probe && *(byte*)((nint)MainPlanner + 2384624) == 0)
             {
-                ETHout(20);
+                ETHout(StatusCommand);
             }
 
             ZbuffT = Zbuff - 1;
@@ -1205,7 +1202,7 @@ internal partial class Module1
     internal unsafe static void piPurge(short flags)
     {
         WaitForSingleObject(write_mutex, uint.MaxValue);
-        if ((short)(flags & 1) != 0)
+        if ((flags & 1) != 0)
         {
             if (*(byte*)((nint)Engine + 166633) != 0)
             {
@@ -1220,7 +1217,7 @@ internal partial class Module1
             }
         }
 
-        if ((short)(flags & 2) != 0)
+        if ((flags & 2) != 0)
         {
             if (*(byte*)((nint)Engine + 166634) != 0)
             {
@@ -1235,7 +1232,7 @@ internal partial class Module1
             }
         }
 
-        if ((short)(flags & 4) != 0)
+        if ((flags & 4) != 0)
         {
             if (*(byte*)((nint)Engine + 166635) != 0)
             {
@@ -1250,7 +1247,7 @@ internal partial class Module1
             }
         }
 
-        if ((short)(flags & 8) != 0)
+        if ((flags & 8) != 0)
         {
             if (*(byte*)((nint)Engine + 166636) != 0)
             {
@@ -1265,7 +1262,7 @@ internal partial class Module1
             }
         }
 
-        if ((short)(flags & 0x10) != 0)
+        if ((flags & 0x10) != 0)
         {
             if (*(byte*)((nint)Engine + 166637) != 0)
             {
@@ -1280,7 +1277,7 @@ internal partial class Module1
             }
         }
 
-        if ((short)(flags & 0x20) != 0)
+        if ((flags & 0x20) != 0)
         {
             if (*(byte*)((nint)Engine + 166638) != 0)
             {
@@ -1313,12 +1310,12 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Homes one axis, but only when the two counters at +163844 and +163840 are equal and the
+    /// Homes one axis, but only when the trajectory ring's two counters are equal and the
     /// flags at +163908 and +167278 are both clear. Otherwise the request is dropped silently.
     /// </summary>
     internal unsafe static void piHome(short axis)
     {
-        if (!(*(int*)((nint)Engine + 163844) == *(int*)((nint)Engine + 163840) && *(byte*)((nint)Engine + 163908) == 0 && *(byte*)((nint)Engine + 167278) == 0))
+        if (!(*(int*)((nint)Engine + RingSent) == *(int*)((nint)Engine + RingWritten) && *(byte*)((nint)Engine + 163908) == 0 && *(byte*)((nint)Engine + 167278) == 0))
         {
             return;
         }
@@ -1611,29 +1608,27 @@ internal partial class Module1
     {
         if (USBCNC.MG.xyzDemoDialog != null)
         {
-            USBCNC.XYZDemoDialog xYZDemoDialog;
-
-            xYZDemoDialog = USBCNC.MG.xyzDemoDialog;
-            if (xYZDemoDialog.Visible)
+            USBCNC.XYZDemoDialog xyzDemoDialog = USBCNC.MG.xyzDemoDialog;
+            if (xyzDemoDialog.Visible)
             {
-                EncAPin = xYZDemoDialog.comboBox2.SelectedIndex;
-                EncBPin = xYZDemoDialog.comboBox3.SelectedIndex;
-                EncAPort = xYZDemoDialog.comboBox4.SelectedIndex;
-                EncBPort = xYZDemoDialog.comboBox5.SelectedIndex;
-                EncRevDir = xYZDemoDialog.checkBox5.Checked;
+                EncAPin = xyzDemoDialog.comboBox2.SelectedIndex;
+                EncBPin = xyzDemoDialog.comboBox3.SelectedIndex;
+                EncAPort = xyzDemoDialog.comboBox4.SelectedIndex;
+                EncBPort = xyzDemoDialog.comboBox5.SelectedIndex;
+                EncRevDir = xyzDemoDialog.checkBox5.Checked;
 
                 // Text with a non-digit keeps the previous EncPPR, which the next check still
                 // clamps to at least 1.
-                if (Regex.IsMatch(xYZDemoDialog.textBox2.Text, "^[0-9]*$"))
+                if (Regex.IsMatch(xyzDemoDialog.textBox2.Text, "^[0-9]*$"))
                 {
-                    if (xYZDemoDialog.textBox2.Text != "")
+                    if (xyzDemoDialog.textBox2.Text != "")
                     {
-                        EncPPR = int.Parse(xYZDemoDialog.textBox2.Text);
+                        EncPPR = int.Parse(xyzDemoDialog.textBox2.Text);
                     }
                     else
                     {
                         MessageBox.Show("Invalid PPR number!", "AXBB CNC motion controller", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-                        xYZDemoDialog.textBox2.Text = "1";
+                        xyzDemoDialog.textBox2.Text = "1";
                         EncPPR = 1;
                     }
                 }
@@ -1660,19 +1655,17 @@ internal partial class Module1
 
         if (USBCNC.MG.xyzDemoDialog != null)
         {
-            USBCNC.XYZDemoDialog xYZDemoDialog;
-
-            xYZDemoDialog = USBCNC.MG.xyzDemoDialog;
-            if (Regex.IsMatch(xYZDemoDialog.textBox1.Text, "^[0-9]*$"))
+            USBCNC.XYZDemoDialog xyzDemoDialog = USBCNC.MG.xyzDemoDialog;
+            if (Regex.IsMatch(xyzDemoDialog.textBox1.Text, "^[0-9]*$"))
             {
-                if (xYZDemoDialog.textBox1.Text != "")
+                if (xyzDemoDialog.textBox1.Text != "")
                 {
-                    prescale = int.Parse(xYZDemoDialog.textBox1.Text);
+                    prescale = int.Parse(xyzDemoDialog.textBox1.Text);
                 }
                 else
                 {
                     MessageBox.Show("Invalid Index Prescaler number!", "AXBB CNC motion controller", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-                    xYZDemoDialog.textBox1.Text = "1";
+                    xyzDemoDialog.textBox1.Text = "1";
                     prescale = 1;
                 }
             }
@@ -1684,7 +1677,7 @@ internal partial class Module1
             else
             {
                 IndexPrescale = 1;
-                xYZDemoDialog.textBox1.Text = "1";
+                xyzDemoDialog.textBox1.Text = "1";
             }
         }
 
@@ -1843,204 +1836,204 @@ internal partial class Module1
                                         // For each pin, the Ki bit is tested after the Be bit, so
                                         // Ki wins when both are set. On port 1, pins 1 to 8 map a
                                         // Be bit to 0, while pins 9 and above map it to 1.
-                                        if ((((uint)OUTBe2 & 0x200) != 0) ? true : false)
+                                        if ((OUTBe2 & 0x200) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
-                                        if ((((uint)OUTKi2 & 0x200) != 0) ? true : false)
+                                        if ((OUTKi2 & 0x200) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
                                         break;
                                     case 1:
-                                        if ((((uint)OUTBe3 & 0x4000) != 0) ? true : false)
+                                        if ((OUTBe3 & 0x4000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
-                                        if ((((uint)OUTKi3 & 0x4000) != 0) ? true : false)
+                                        if ((OUTKi3 & 0x4000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
                                         break;
                                     case 2:
-                                        if ((((uint)OUTBe2 & 0x4000) != 0) ? true : false)
+                                        if ((OUTBe2 & 0x4000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
-                                        if ((((uint)OUTKi2 & 0x4000) != 0) ? true : false)
+                                        if ((OUTKi2 & 0x4000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
                                         break;
                                     case 3:
-                                        if ((((uint)OUTBe2 & 0x8000) != 0) ? true : false)
+                                        if ((OUTBe2 & 0x8000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
-                                        if ((((uint)OUTKi2 & 0x8000) != 0) ? true : false)
+                                        if ((OUTKi2 & 0x8000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
                                         break;
                                     case 4:
-                                        if ((((uint)OUTBe2 & 0x1000) != 0) ? true : false)
+                                        if ((OUTBe2 & 0x1000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
-                                        if ((((uint)OUTKi2 & 0x1000) != 0) ? true : false)
+                                        if ((OUTKi2 & 0x1000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
                                         break;
                                     case 5:
-                                        if ((((uint)OUTBe2 & 0x2000) != 0) ? true : false)
+                                        if ((OUTBe2 & 0x2000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
-                                        if ((((uint)OUTKi2 & 0x2000) != 0) ? true : false)
+                                        if ((OUTKi2 & 0x2000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
                                         break;
                                     case 6:
-                                        if ((((uint)OUTBe2 & 0x400) != 0) ? true : false)
+                                        if ((OUTBe2 & 0x400) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
-                                        if ((((uint)OUTKi2 & 0x400) != 0) ? true : false)
+                                        if ((OUTKi2 & 0x400) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
                                         break;
                                     case 7:
-                                        if ((((uint)OUTBe1 & 2) != 0) ? true : false)
+                                        if ((OUTBe1 & 2) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
-                                        if ((((uint)OUTKi1 & 2) != 0) ? true : false)
+                                        if ((OUTKi1 & 2) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
                                         break;
                                     case 8:
-                                        if ((((uint)OUTBe2 & 0x20) != 0) ? true : false)
+                                        if ((OUTBe2 & 0x20) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi2 & 0x20) != 0) ? true : false)
+                                        if ((OUTKi2 & 0x20) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 9:
-                                        if ((((uint)OUTBe2 & 0x10) != 0) ? true : false)
+                                        if ((OUTBe2 & 0x10) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi2 & 0x10) != 0) ? true : false)
+                                        if ((OUTKi2 & 0x10) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 10:
-                                        if ((((uint)OUTBe2 & 8) != 0) ? true : false)
+                                        if ((OUTBe2 & 8) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi2 & 8) != 0) ? true : false)
+                                        if ((OUTKi2 & 8) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 11:
-                                        if ((((uint)OUTBe2 & 4) != 0) ? true : false)
+                                        if ((OUTBe2 & 4) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi2 & 4) != 0) ? true : false)
+                                        if ((OUTKi2 & 4) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 12:
-                                        if ((((uint)OUTBe2 & 2) != 0) ? true : false)
+                                        if ((OUTBe2 & 2) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi2 & 2) != 0) ? true : false)
+                                        if ((OUTKi2 & 2) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 13:
-                                        if ((((uint)OUTBe2 & 1) != 0) ? true : false)
+                                        if ((OUTBe2 & 1) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi2 & 1) != 0) ? true : false)
+                                        if ((OUTKi2 & 1) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 14:
-                                        if ((((uint)OUTBe1 & 0x200) != 0) ? true : false)
+                                        if ((OUTBe1 & 0x200) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi1 & 0x200) != 0) ? true : false)
+                                        if ((OUTKi1 & 0x200) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 15:
-                                        if ((((uint)OUTBe1 & 0x400) != 0) ? true : false)
+                                        if ((OUTBe1 & 0x400) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi1 & 0x400) != 0) ? true : false)
+                                        if ((OUTKi1 & 0x400) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 16:
-                                        if ((((uint)OUTBe2 & 0x100) != 0) ? true : false)
+                                        if ((OUTBe2 & 0x100) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi2 & 0x100) != 0) ? true : false)
+                                        if ((OUTKi2 & 0x100) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
@@ -2066,144 +2059,144 @@ internal partial class Module1
                                     case 0:
                                         // On port 3, a Be bit always maps to state 1 and a Ki bit
                                         // to 0. Pins 10 to 13 and 15 have no case here.
-                                        if ((((uint)OUTBe3 & 0x20) != 0) ? true : false)
+                                        if ((OUTBe3 & 0x20) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi3 & 0x20) != 0) ? true : false)
+                                        if ((OUTKi3 & 0x20) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 1:
-                                        if ((((uint)OUTBe3 & 2) != 0) ? true : false)
+                                        if ((OUTBe3 & 2) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi3 & 2) != 0) ? true : false)
+                                        if ((OUTKi3 & 2) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 2:
-                                        if ((((uint)OUTBe3 & 0x8000) != 0) ? true : false)
+                                        if ((OUTBe3 & 0x8000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi3 & 0x8000) != 0) ? true : false)
+                                        if ((OUTKi3 & 0x8000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 3:
-                                        if ((((uint)OUTBe1 & 8) != 0) ? true : false)
+                                        if ((OUTBe1 & 8) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi1 & 8) != 0) ? true : false)
+                                        if ((OUTKi1 & 8) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 4:
-                                        if ((((uint)OUTBe3 & 0x400) != 0) ? true : false)
+                                        if ((OUTBe3 & 0x400) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi3 & 0x400) != 0) ? true : false)
+                                        if ((OUTKi3 & 0x400) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 5:
-                                        if ((((uint)OUTBe3 & 0x200) != 0) ? true : false)
+                                        if ((OUTBe3 & 0x200) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi3 & 0x200) != 0) ? true : false)
+                                        if ((OUTKi3 & 0x200) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 6:
-                                        if ((((uint)OUTBe1 & 0x8000) != 0) ? true : false)
+                                        if ((OUTBe1 & 0x8000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi1 & 0x8000) != 0) ? true : false)
+                                        if ((OUTKi1 & 0x8000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 7:
-                                        if ((((uint)OUTBe1 & 0x4000) != 0) ? true : false)
+                                        if ((OUTBe1 & 0x4000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi1 & 0x4000) != 0) ? true : false)
+                                        if ((OUTKi1 & 0x4000) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 8:
-                                        if ((((uint)OUTBe1 & 0x10) != 0) ? true : false)
+                                        if ((OUTBe1 & 0x10) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi1 & 0x10) != 0) ? true : false)
+                                        if ((OUTKi1 & 0x10) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 13:
-                                        if ((((uint)OUTBe3 & 4) != 0) ? true : false)
+                                        if ((OUTBe3 & 4) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi3 & 4) != 0) ? true : false)
+                                        if ((OUTKi3 & 4) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 15:
-                                        if ((((uint)OUTBe1 & 4) != 0) ? true : false)
+                                        if ((OUTBe1 & 4) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi1 & 4) != 0) ? true : false)
+                                        if ((OUTKi1 & 4) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
 
                                         break;
                                     case 16:
-                                        if ((((uint)OUTBe3 & 1) != 0) ? true : false)
+                                        if ((OUTBe3 & 1) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 1;
                                         }
 
-                                        if ((((uint)OUTKi3 & 1) != 0) ? true : false)
+                                        if ((OUTKi3 & 1) != 0)
                                         {
                                             *(sbyte*)((nint)outEntry + 165444) = 0;
                                         }
@@ -2337,7 +2330,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool CodeKi(byte* ETHData, int DLenght)
     {
-        PacketID = (ushort)((ushort)(ETHData[4] << 8) + ETHData[5]);
+        PacketID = (ushort)((ETHData[4] << 8) + ETHData[5]);
 
         // Uses the same constant offset as SetKey. Sender and receiver must derive the key
         // identically or every decoded byte comes out wrong.
@@ -2390,7 +2383,7 @@ internal partial class Module1
 
             // The last two bytes hold the expected sum, high byte first. For example, a sum of
             // 0x0123 must arrive as 0x01 then 0x23.
-            return sum == (ushort)((ushort)(ETHData[DLenght - 2] << 8) + ETHData[DLenght - 1]);
+            return sum == (ushort)((ETHData[DLenght - 2] << 8) + ETHData[DLenght - 1]);
         }
 
         return false;
@@ -2911,45 +2904,43 @@ internal partial class Module1
     {
         if (USBCNC.MG.xyzDemoDialog != null)
         {
-            USBCNC.XYZDemoDialog xYZDemoDialog;
-
-            xYZDemoDialog = USBCNC.MG.xyzDemoDialog;
+            USBCNC.XYZDemoDialog xyzDemoDialog = USBCNC.MG.xyzDemoDialog;
             if (Sorsz == 0)
             {
-                if (Regex.IsMatch(xYZDemoDialog.textBox4.Text, "^[0-9]*$") && xYZDemoDialog.textBox4.Text != "" && int.Parse(xYZDemoDialog.textBox4.Text) > 999 && int.Parse(xYZDemoDialog.textBox4.Text) < 2256)
+                if (Regex.IsMatch(xyzDemoDialog.textBox4.Text, "^[0-9]*$") && xyzDemoDialog.textBox4.Text != "" && int.Parse(xyzDemoDialog.textBox4.Text) > 999 && int.Parse(xyzDemoDialog.textBox4.Text) < 2256)
                 {
-                    xYZDemoDialog.textBox4.BackColor = SystemColors.Window;
-                    UserDROAnIn1 = int.Parse(xYZDemoDialog.textBox4.Text);
+                    xyzDemoDialog.textBox4.BackColor = SystemColors.Window;
+                    UserDROAnIn1 = int.Parse(xyzDemoDialog.textBox4.Text);
                 }
                 else
                 {
-                    xYZDemoDialog.textBox4.BackColor = Color.Red;
+                    xyzDemoDialog.textBox4.BackColor = Color.Red;
                     UserDROAnIn1 = 0;
                 }
             }
             else if (Sorsz == 1)
             {
-                if (Regex.IsMatch(xYZDemoDialog.textBox3.Text, "^[0-9]*$") && xYZDemoDialog.textBox3.Text != "" && int.Parse(xYZDemoDialog.textBox3.Text) > 999 && int.Parse(xYZDemoDialog.textBox3.Text) < 2256)
+                if (Regex.IsMatch(xyzDemoDialog.textBox3.Text, "^[0-9]*$") && xyzDemoDialog.textBox3.Text != "" && int.Parse(xyzDemoDialog.textBox3.Text) > 999 && int.Parse(xyzDemoDialog.textBox3.Text) < 2256)
                 {
-                    xYZDemoDialog.textBox3.BackColor = SystemColors.Window;
-                    UserDROAnIn2 = int.Parse(xYZDemoDialog.textBox3.Text);
+                    xyzDemoDialog.textBox3.BackColor = SystemColors.Window;
+                    UserDROAnIn2 = int.Parse(xyzDemoDialog.textBox3.Text);
                 }
                 else
                 {
-                    xYZDemoDialog.textBox3.BackColor = Color.Red;
+                    xyzDemoDialog.textBox3.BackColor = Color.Red;
                     UserDROAnIn2 = 0;
                 }
             }
             else if (Sorsz == 4)
             {
-                if (Regex.IsMatch(xYZDemoDialog.textBox6.Text, "^[0-9]*$") && xYZDemoDialog.textBox6.Text != "" && int.Parse(xYZDemoDialog.textBox6.Text) > 999 && int.Parse(xYZDemoDialog.textBox6.Text) < 2256)
+                if (Regex.IsMatch(xyzDemoDialog.textBox6.Text, "^[0-9]*$") && xyzDemoDialog.textBox6.Text != "" && int.Parse(xyzDemoDialog.textBox6.Text) > 999 && int.Parse(xyzDemoDialog.textBox6.Text) < 2256)
                 {
-                    xYZDemoDialog.textBox6.BackColor = SystemColors.Window;
-                    UserDROAnOut1 = int.Parse(xYZDemoDialog.textBox6.Text);
+                    xyzDemoDialog.textBox6.BackColor = SystemColors.Window;
+                    UserDROAnOut1 = int.Parse(xyzDemoDialog.textBox6.Text);
                 }
                 else
                 {
-                    xYZDemoDialog.textBox6.BackColor = Color.Red;
+                    xyzDemoDialog.textBox6.BackColor = Color.Red;
                     UserDROAnOut1 = 0;
                 }
             }

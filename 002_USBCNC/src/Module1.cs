@@ -198,18 +198,18 @@ internal partial class Module1
 	{
 		if (MG.xyzDemoDialog.deviceAttached && MG.xyzDemoDialog.serialPort1.IsOpen)
 		{
-			byte[] array = new byte[Lenght];
-			int num = 0;
+			byte[] buffer = new byte[Lenght];
+			int index = 0;
 			if (0 < Lenght)
 			{
 				do
 				{
-					array[num] = *(byte*)(num + (nint)Data);
-					num++;
+					buffer[index] = Data[index];
+					index++;
 				}
-				while (num < Lenght);
+				while (index < Lenght);
 			}
-			MG.xyzDemoDialog.serialPort1.Write(array, 0, Lenght);
+			MG.xyzDemoDialog.serialPort1.Write(buffer, 0, Lenght);
 		}
 	}
 
@@ -223,29 +223,29 @@ internal partial class Module1
 	{
 		// Settings go under the "UCR201" section of the current profile. If the profile fails to
 		// load, nothing is written or saved.
-		XMLNetProfile xMLNetProfile = new XMLNetProfile(new string(ProfileName), "UCR201", true);
-		if (xMLNetProfile.Load())
+		XMLNetProfile profile = new XMLNetProfile(new string(ProfileName), "UCR201", true);
+		if (profile.Load())
 		{
-			xMLNetProfile.WriteInt("PowerTime", LCDido);
-			xMLNetProfile.WriteInt("BackgroundBrightness", LEDfeny);
-			xMLNetProfile.WriteInt("NumberOfDecimalPlace", Tizedes);
-			xMLNetProfile.WriteInt("RFChannel", RFCH);
-			xMLNetProfile.WriteInt("Region", RFRegion);
-			xMLNetProfile.WriteBool("THCEmulation", THCEmulation);
-			xMLNetProfile.WriteInt("MPGEnableButton", MPGEnableButton);
-			xMLNetProfile.WriteInt("F1Macro", F1Macro);
-			xMLNetProfile.WriteInt("F2Macro", F1Macro);
-			xMLNetProfile.WriteInt("F3Macro", F1Macro);
-			xMLNetProfile.WriteInt("F4Macro", F1Macro);
-			xMLNetProfile.WriteInt("F5Macro", F1Macro);
-			xMLNetProfile.WriteBool("Waot", Waot);
-			xMLNetProfile.WriteInt("MPFmode", MPGmode);
-			xMLNetProfile.WriteInt("F1Macro", F1Macro);
-			xMLNetProfile.WriteInt("F2Macro", F2Macro);
-			xMLNetProfile.WriteInt("F3Macro", F3Macro);
-			xMLNetProfile.WriteInt("F4Macro", F4Macro);
-			xMLNetProfile.WriteInt("F5Macro", F5Macro);
-			xMLNetProfile.Save();
+			profile.WriteInt("PowerTime", LCDido);
+			profile.WriteInt("BackgroundBrightness", LEDfeny);
+			profile.WriteInt("NumberOfDecimalPlace", Tizedes);
+			profile.WriteInt("RFChannel", RFCH);
+			profile.WriteInt("Region", RFRegion);
+			profile.WriteBool("THCEmulation", THCEmulation);
+			profile.WriteInt("MPGEnableButton", MPGEnableButton);
+			profile.WriteInt("F1Macro", F1Macro);
+			profile.WriteInt("F2Macro", F1Macro);
+			profile.WriteInt("F3Macro", F1Macro);
+			profile.WriteInt("F4Macro", F1Macro);
+			profile.WriteInt("F5Macro", F1Macro);
+			profile.WriteBool("Waot", Waot);
+			profile.WriteInt("MPFmode", MPGmode);
+			profile.WriteInt("F1Macro", F1Macro);
+			profile.WriteInt("F2Macro", F2Macro);
+			profile.WriteInt("F3Macro", F3Macro);
+			profile.WriteInt("F4Macro", F4Macro);
+			profile.WriteInt("F5Macro", F5Macro);
+			profile.Save();
 		}
 	}
 
@@ -420,14 +420,12 @@ internal partial class Module1
 		{
 			MG.xyzDemoDialog.UCRstate.Text = "UCR201 status: Receiver not connected";
 			MG.xyzDemoDialog.groupBox1.Enabled = false;
-			Color lightGray2 = Color.LightGray;
-			MG.xyzDemoDialog.pictureBox1.BackColor = lightGray2;
+			MG.xyzDemoDialog.pictureBox1.BackColor = Color.LightGray;
 			// A value of 500 shows as a full green bar. While the remote is connected, any value
 			// below 500 turns the bar red.
 			RFant = 500;
 			MG.xyzDemoDialog.progressBar1.Value = 0;
-			Color limeGreen2 = Color.LimeGreen;
-			MG.xyzDemoDialog.progressBar1.ForeColor = limeGreen2;
+			MG.xyzDemoDialog.progressBar1.ForeColor = Color.LimeGreen;
 			break;
 		}
 		case 1:
@@ -440,10 +438,8 @@ internal partial class Module1
 				MG.xyzDemoDialog.groupBox1.Enabled = true;
 				RFant = 500;
 				MG.xyzDemoDialog.progressBar1.Value = 0;
-				Color limeGreen = Color.LimeGreen;
-				MG.xyzDemoDialog.progressBar1.ForeColor = limeGreen;
-				Color lightGray = Color.LightGray;
-				MG.xyzDemoDialog.pictureBox1.BackColor = lightGray;
+				MG.xyzDemoDialog.progressBar1.ForeColor = Color.LimeGreen;
+				MG.xyzDemoDialog.pictureBox1.BackColor = Color.LightGray;
 			}
 			else
 			{
@@ -452,16 +448,13 @@ internal partial class Module1
 				MG.xyzDemoDialog.progressBar1.Value = RFant;
 				if (RFant < 500)
 				{
-					Color red = Color.Red;
-					MG.xyzDemoDialog.progressBar1.ForeColor = red;
+					MG.xyzDemoDialog.progressBar1.ForeColor = Color.Red;
 				}
 				else
 				{
-					Color limeGreen = Color.LimeGreen;
-					MG.xyzDemoDialog.progressBar1.ForeColor = limeGreen;
+					MG.xyzDemoDialog.progressBar1.ForeColor = Color.LimeGreen;
 				}
-				Color limeGreen2 = Color.LimeGreen;
-				MG.xyzDemoDialog.pictureBox1.BackColor = limeGreen2;
+				MG.xyzDemoDialog.pictureBox1.BackColor = Color.LimeGreen;
 			}
 			break;
 		}
