@@ -266,8 +266,8 @@ internal partial class Module1
 			{
 			// The receiver-not-connected state counts update ticks. On tick 10 it sends the
 			// settings, and on tick 12 it opens the receiver; when that fails (UCR201Open returns
-			// true) it closes it and restarts the count. From tick 14 on, the display status decides whether to go to state 1 or
-			// start over.
+			// true) it closes it and restarts the count. From tick 14 on, the display status decides
+			// whether to go to state 1 or start over.
 			case 0:
 				OpenCounter++;
 				if (OpenCounter == 10)
